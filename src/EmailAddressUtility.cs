@@ -33,7 +33,7 @@ namespace MailMill {
       int offset = 0;
 			// Succeeds only if the mailbox grammar consumes the whole string; trailing text makes
 			// it invalid.
-			if (MimeUtility.IsMailbox(email, 0, email.Length, ref offset) && offset == email.Length)
+			if (MimeUtility.IsMailbox(email, 0, email.Length, out offset) && offset == email.Length)
 				return true;
 			else
 				return false;
@@ -63,11 +63,11 @@ namespace MailMill {
 				name = string.Empty;
 
 			// A bare mailbox is tried first; the name then stays empty.
-			if (MimeUtility.IsMailbox(address, offset, emailAddresslen, ref offset) && offset == emailAddresslen) {
+			if (MimeUtility.IsMailbox(address, offset, emailAddresslen, out offset) && offset == emailAddresslen) {
 				if (email != null) 
 					email = address;
         return true;
-      } // (MimeUtility.IsMailbox(address, offset, emailAddresslen, ref offset) && offset == emailAddresslen)
+      } // (MimeUtility.IsMailbox(address, offset, emailAddresslen, out offset) && offset == emailAddresslen)
       
       offset = 0;
       // Collects the display-name phrase word by word until something that is neither an atom nor
@@ -75,10 +75,10 @@ namespace MailMill {
       while (true) {
         string    strAtom   = string.Empty;
 
-        if (MimeUtility.IsAtomU(address, offset, emailAddresslen, ref newOffset)) {
+        if (MimeUtility.IsAtomU(address, offset, emailAddresslen, out newOffset)) {
           if (name != null) 
 	          strAtom = address.Substring(offset, newOffset - offset);
-        } else if (MimeUtility.IsQuotedStringU(address, offset, emailAddresslen, ref newOffset)) {
+        } else if (MimeUtility.IsQuotedStringU(address, offset, emailAddresslen, out newOffset)) {
           if (name != null) {
           	// Drops the two enclosing quotes before unescaping the quoted content.
           	int iTrim = newOffset - offset - 2;
@@ -95,13 +95,13 @@ namespace MailMill {
           phrase += strAtom;
         } // if (strAtom.Length > 0) 
         // Skips whitespace after the word; offset ends at the next word or the '<'.
-        MimeUtility.IsWsp(address, newOffset, emailAddresslen, ref offset);
+        MimeUtility.IsWsp(address, newOffset, emailAddresslen, out offset);
       } // while true
 
 			// After the phrase the rest must be exactly "<mailbox>" with nothing after it.
-			if (!MimeUtility.IsChar(address, offset, emailAddresslen, '<', ref offset) ||
-					!MimeUtility.IsMailbox(address, offset, emailAddresslen, ref newOffset) ||
-					!MimeUtility.IsChar(address, newOffset, emailAddresslen, '>', ref newOffset) ||
+			if (!MimeUtility.IsChar(address, offset, emailAddresslen, '<', out offset) ||
+					!MimeUtility.IsMailbox(address, offset, emailAddresslen, out newOffset) ||
+					!MimeUtility.IsChar(address, newOffset, emailAddresslen, '>', out newOffset) ||
 					newOffset != emailAddresslen)
 				return false;
 

@@ -418,7 +418,7 @@ namespace MailMill
 
 			if(header != null && header.Length > 0)
 			{
-				EmailAddressUtility.IsValidEmailAddress(header, out senderAddress, out senderName);
+				EmailAddressUtility.IsValidEmailAddress(header, ref senderAddress, ref senderName);
 			}
 
 			return senderAddress;
@@ -447,14 +447,14 @@ namespace MailMill
 					continue;
 				}
 
-				int addrCount = EmailAddressUtility.SplitEmailAddress(out addresses, header, ",");
+				int addrCount = EmailAddressUtility.SplitEmailAddress(ref addresses, header, ",");
 				for(int i=0; i<addrCount; i++)
 				{
 					string sEmail = String.Empty;
 					string sName = String.Empty;
 
 					if(EmailAddressUtility.IsValidEmailAddress(
-						addresses[i].ToString().Trim(), out sEmail, out sName))
+						addresses[i].ToString().Trim(), ref sEmail, ref sName))
 					{
 						receivers.Add(sEmail);
 					}
@@ -1288,7 +1288,7 @@ namespace MailMill
 		public static string CreateEmailAddress(string name, string email)
 		{
 			string sCook = String.Empty;
-			if(!EmailAddressUtility.BuildEmailAddress(out sCook, name, email))
+			if(!EmailAddressUtility.BuildEmailAddress(ref sCook, name, email))
 			{
 				throw(new MailMillException(String.Format(Resource.GetString("IDS_ERROR_INVALID_EMAIL_ADDRESS_FMT"), email)));
 			}

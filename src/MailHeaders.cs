@@ -57,8 +57,8 @@ namespace MailMill{
 				ss = ss.Trim(trim);
 					
 				if(string.Compare(header,"From")==0 || string.Compare(header,"Sender")==0){
-					string sBase,sDecode;
-					if(!EmailAddressUtility.IsValidEmailAddress(ss,out sBase,out sDecode)){
+					string sBase = string.Empty, sDecode = string.Empty;
+					if(!EmailAddressUtility.IsValidEmailAddress(ss,ref sBase,ref sDecode)){
 						throw new ArgumentException(string.Format(Resource.GetString("IDS_ERROR_INVALID_EMAIL_ADDRESS_FMT"),value));
 					}
 				}

@@ -62,7 +62,7 @@ namespace MailMill
 			}
 			if (path.Length == 0)
 			{
-				throw new ArgumentException(Resource.GetString("IDS_INVALID_FILE_NAME"));
+				throw new ArgumentException(Resource.GetString("IDS_ERROR_INVALID_FILE_NAME"));
 			}
 
 			// We need a method to retrieve the content-type according to the extension
