@@ -1325,7 +1325,7 @@ namespace MailMill
 		/// </summary>
 		/// <param name="uri">URI (URL) containing the HTML code.</param>
 		/// <remarks>This methods performs a synchronous HTTP transfer.</remarks>
-		private void LoadHtmlBody(Uri uri)
+		public void LoadHtmlBody(Uri uri)
 		{
 			// retrieve contents from server
 			byte[] abData = HttpUtility.HttpGetBytes(uri.ToString());

@@ -233,7 +233,7 @@ namespace MailMill
 
 					if ((b == (byte)' ') || (b == (byte)'\t'))
 					{
-						if (IsCrLfFollowing(data, iData, iEnd))
+						if (IsCrLfFollowing(data, iData - 1, iEnd))
 						{
 							// Trailing whitespace, bare CR or LF, and a leading '.' all need
 							// escaping, which adds about 2 bytes each.

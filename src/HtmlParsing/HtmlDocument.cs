@@ -122,7 +122,7 @@ namespace MailMill.HtmlParsing
 					co += 3;
 				}
 
-				hm.SetBlock(Text, ub, co - ub + 1);
+				hm.SetBlock(Text, ub, co - ub);
 				hm.Type = HtmlMark.MarkType.HM_COMMENT;
 			}
 			else if (inScript)
