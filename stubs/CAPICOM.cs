@@ -207,7 +207,8 @@ namespace CAPICOM
 			return Array.ConvertAll(text.ToCharArray(), c => (byte)c);
 		}
 
-		internal static string Encode(byte[] bytes, CAPICOM_ENCODING_TYPE encoding)
+		// CAPICOM_ENCODE_BASE64, the only encoding here: lines of 76 characters.
+		internal static string EncodeBase64(byte[] bytes)
 		{
 			return Convert.ToBase64String(bytes, Base64FormattingOptions.InsertLineBreaks);
 		}
@@ -231,7 +232,7 @@ namespace CAPICOM
 			// SHA-1, as the micalg of the signed part says.
 			cmsSigner.DigestAlgorithm = new Oid("1.3.14.3.2.26");
 			cms.ComputeSignature(cmsSigner);
-			return UtilitiesClass.Encode(cms.Encode(), encoding);
+			return UtilitiesClass.EncodeBase64(cms.Encode());
 		}
 	}
 
@@ -263,7 +264,7 @@ namespace CAPICOM
 				recipients.Add(new CmsRecipient(certificate.Certificate));
 			}
 			cms.Encrypt(recipients);
-			return UtilitiesClass.Encode(cms.Encode(), encoding);
+			return UtilitiesClass.EncodeBase64(cms.Encode());
 		}
 	}
 }
