@@ -71,9 +71,7 @@ public class JobTests
 		data.Type = "application/octet-stream";
 		data.Data = new byte[] { 0, 1, 2, 3 };
 
-		Mail mail = new Mail();
-		mail.From = "ann@example.com";
-		mail.Tos.Add("bob@example.com");
+		Mail mail = Behind.NewMail();
 		mail.TextBody = "See the files.\r\n";
 		mail.Attachments.Add(path);
 		mail.Attachments.Add(data);
@@ -92,9 +90,7 @@ public class JobTests
 	{
 		string dir = Behind.TempDir();
 		File.WriteAllBytes(Path.Combine(dir, "pic.gif"), new byte[] { 71, 73, 70, 56, 57, 97, 0 });
-		Mail mail = new Mail();
-		mail.From = "ann@example.com";
-		mail.Tos.Add("bob@example.com");
+		Mail mail = Behind.NewMail();
 		mail.Bccs.Add("eve@example.com");
 		mail.TextBody = "Plain text\r\n";
 		mail.HtmlBody = "<p>Picture</p><img src=\"pic.gif\">";

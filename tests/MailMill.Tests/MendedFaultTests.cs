@@ -11,18 +11,10 @@ using Xunit;
 // through Mail as a caller uses it.
 public class MendedFaultTests
 {
-	private static Mail NewMail()
-	{
-		Mail mail = new Mail();
-		mail.From = "ann@example.com";
-		mail.Tos.Add("bob@example.com");
-		return mail;
-	}
-
 	[Fact]
 	public void OnlyWhitespaceBeforeALineBreakAsksForQuotedPrintable()
 	{
-		Mail mail = NewMail();
+		Mail mail = Behind.NewMail();
 		mail.TextBody = "go a\r\n";
 		Assert.Contains("Content-Transfer-Encoding: 7bit\r\n\r\ngo a\r\n", Behind.BuildMessage(mail, false));
 		mail.TextBody = "trailing \r\n";
@@ -34,7 +26,7 @@ public class MendedFaultTests
 	{
 		string dir = Behind.TempDir();
 		File.WriteAllBytes(Path.Combine(dir, "pic.gif"), new byte[] { 71, 73, 70, 0 });
-		Mail mail = NewMail();
+		Mail mail = Behind.NewMail();
 		mail.HtmlBody = "<!--c--><img src=\"pic.gif\">";
 		mail.HtmlBaseLocation = dir;
 		string message = Behind.BuildMessage(mail, false);

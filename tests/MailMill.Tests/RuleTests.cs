@@ -12,14 +12,6 @@ public class RuleTests
 {
 	private static readonly Encoding Latin1 = Encoding.GetEncoding("iso-8859-1");
 
-	private static Mail NewMail()
-	{
-		Mail mail = new Mail();
-		mail.From = "ann@example.com";
-		mail.Tos.Add("bob@example.com");
-		return mail;
-	}
-
 	private static string Encoded(string data)
 	{
 		byte[] ab = Latin1.GetBytes(data);
@@ -198,7 +190,7 @@ public class RuleTests
 	[Fact]
 	public void BuildMessageWritesHeadersAndTheShapeOfTheBodies()
 	{
-		Mail mail = NewMail();
+		Mail mail = Behind.NewMail();
 		mail.Headers["Date"] = new DateTime(2026, 3, 5, 14, 7, 9);
 		mail.Priority = 0;
 		mail.TextBody = "Text\r\n";

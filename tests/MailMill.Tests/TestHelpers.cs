@@ -23,6 +23,15 @@ internal static class Behind
 		}
 	}
 
+	// A mail from ann@example.com to bob@example.com.
+	internal static Mail NewMail()
+	{
+		Mail mail = new Mail();
+		mail.From = "ann@example.com";
+		mail.Tos.Add("bob@example.com");
+		return mail;
+	}
+
 	// The message that Save (saveAll) or Send writes.
 	internal static string BuildMessage(Mail mail, bool saveAll)
 	{
