@@ -163,7 +163,8 @@ namespace CAPICOM
 			}
 			X509Store store = new X509Store(name, (location == CAPICOM_STORE_LOCATION.CAPICOM_LOCAL_MACHINE_STORE) ? StoreLocation.LocalMachine : StoreLocation.CurrentUser);
 			store.Open(OpenFlags.ReadOnly);
-			m_oCertificates = store.Certificates;
+			// A copy: under Mono, Close empties the store's own collection.
+			m_oCertificates = new X509Certificate2Collection(store.Certificates);
 			store.Close();
 		}
 
@@ -177,6 +178,8 @@ namespace CAPICOM
 
 		public bool Build(ICertificate certificate)
 		{
+			// CAPICOM checks signatures, times and a trusted root; revocation data cannot be had here.
+			m_oChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
 			return m_oChain.Build(((CertificateClass)certificate).Certificate);
 		}
 

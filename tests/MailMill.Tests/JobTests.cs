@@ -1,5 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using MailMill;
 using Xunit;
@@ -161,5 +165,63 @@ public class JobTests
 		mail.Encrypt = false;
 		Assert.Equal(MM_SIGN_MODE.mmSignNo, mail.SignMode);
 		Assert.False(mail.Encrypt);
+	}
+
+	// Behind the licence option: cat signs, though its certificate has no key usage of its own (its
+	// CA's emailProtection counts), and bob's certificate in the address book encrypts.
+	[Fact]
+	public void SMimeSignsAndEncryptsBehindTheLicenceOption()
+	{
+		// Mono keeps the current user's stores under $XDG_CONFIG_HOME/.mono; no other test opens one.
+		string config = Behind.TempDir();
+		Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+		string data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "smime");
+		X509Certificate2 bob = new X509Certificate2(Path.Combine(data, "bob.p12"), "test");
+		File.WriteAllBytes(Path.Combine(config, "bob.cer"), bob.Export(X509ContentType.Cert));
+		Certmgr("-add -c -p test My " + Path.Combine(data, "cat.p12"));
+		Certmgr("-add -c AddressBook " + Path.Combine(config, "bob.cer"));
+		Certmgr("-add -c Trust " + Path.Combine(data, "ca.crt"));
+		// X509Certificate2.Verify reads trusted roots from files named by the subject hash.
+		string trust = Path.Combine(config, ".mono", "new-certs", "Trust");
+		Directory.CreateDirectory(trust);
+		File.Copy(Path.Combine(data, "ca.crt"), Path.Combine(trust, "0a223228.0"));
+
+		Mail mail = new Mail();
+		mail.From = "cat@example.org";
+		mail.Tos.Add("bob@example.org");
+		mail.TextBody = "Signed and sealed\r\n";
+		typeof(Mail).GetField("m_eSignMode", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(mail, MM_SIGN_MODE.mmSignClear);
+		MimeBuffer signed = new MimeBuffer();
+		Behind.Call(mail, "WriteSignedRoot", signed);
+		string text = Behind.Text(signed);
+		Assert.StartsWith("Content-Type: multipart/signed;", text);
+		string boundary = text.Substring(text.IndexOf("\r\n--") + 2, text.IndexOf("==\r\n") - text.IndexOf("\r\n--"));
+		string[] parts = text.Split(new string[] { "\r\n" + boundary }, StringSplitOptions.None);
+		SignedCms signature = new SignedCms(new ContentInfo(Encoding.GetEncoding("iso-8859-1").GetBytes(parts[1].Substring(2))), true);
+		signature.Decode(Convert.FromBase64String(parts[2].Substring(parts[2].IndexOf("\r\n\r\n"))));
+		signature.CheckSignature(true);
+		Assert.Contains("cat@example.org", signature.SignerInfos[0].Certificate.Subject);
+
+		MimeBuffer encrypted = new MimeBuffer();
+		Behind.Call(mail, "WriteEncryptedPart", encrypted, signed);
+		text = Behind.Text(encrypted);
+		Assert.Contains("smime-type=enveloped-data", text);
+		EnvelopedCms envelope = new EnvelopedCms();
+		envelope.Decode(Convert.FromBase64String(text.Substring(text.IndexOf("\r\n\r\n"))));
+		envelope.Decrypt(new X509Certificate2Collection(bob));
+		Assert.Equal(signed.ToArray(), envelope.ContentInfo.Content);
+	}
+
+	private static void Certmgr(string arguments)
+	{
+		ProcessStartInfo start = new ProcessStartInfo("certmgr", arguments);
+		start.UseShellExecute = false;
+		start.RedirectStandardOutput = true;
+		using (Process process = Process.Start(start))
+		{
+			process.StandardOutput.ReadToEnd();
+			process.WaitForExit();
+			Assert.Equal(0, process.ExitCode);
+		}
 	}
 }

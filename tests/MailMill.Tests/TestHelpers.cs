@@ -37,6 +37,12 @@ internal static class Behind
 	{
 		MimeBuffer mb = new MimeBuffer();
 		Call(mail, "BuildMessage", mb, saveAll);
+		return Text(mb);
+	}
+
+	// A buffer's bytes, one char each.
+	internal static string Text(MimeBuffer mb)
+	{
 		return Encoding.GetEncoding("iso-8859-1").GetString(mb.ToArray());
 	}
 
