@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.RegularExpressions;
 using MailMill;
 using Xunit;
 
@@ -195,8 +196,8 @@ public class JobTests
 		Behind.Call(mail, "WriteSignedRoot", signed);
 		string text = Behind.Text(signed);
 		Assert.StartsWith("Content-Type: multipart/signed;", text);
-		string boundary = text.Substring(text.IndexOf("\r\n--") + 2, text.IndexOf("==\r\n") - text.IndexOf("\r\n--"));
-		string[] parts = text.Split(new string[] { "\r\n" + boundary }, StringSplitOptions.None);
+		string boundary = Regex.Match(text, "boundary=\"([^\"]+)\"").Groups[1].Value;
+		string[] parts = text.Split(new string[] { "\r\n--" + boundary }, StringSplitOptions.None);
 		SignedCms signature = new SignedCms(new ContentInfo(Encoding.GetEncoding("iso-8859-1").GetBytes(parts[1].Substring(2))), true);
 		signature.Decode(Convert.FromBase64String(parts[2].Substring(parts[2].IndexOf("\r\n\r\n"))));
 		signature.CheckSignature(true);

@@ -40,7 +40,7 @@ public class RuleTests
 	{
 		MimeBuffer mb = new MimeBuffer();
 		write(mb);
-		return Latin1.GetString(mb.ToArray());
+		return Behind.Text(mb);
 	}
 
 	[Fact]
