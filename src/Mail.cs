@@ -1093,7 +1093,7 @@ namespace MailMill
 				{
 
 					ICertificateStatus certStatus = thisCert.IsValid();
-					if(certStatus != null && certStatus.Result && thisCert.SubjectName.IndexOf(sSenderEmail) != -1 && thisCert.HasPrivateKey() && !((IPrivateKey)thisCert.PrivateKey).IsProtected() && Tools.IsCertificateValidForEmailSignature(thisCert))
+					if(certStatus != null && certStatus.Result && Tools.IsSubjectOfEmail(thisCert.SubjectName, sSenderEmail) && thisCert.HasPrivateKey() && !((IPrivateKey)thisCert.PrivateKey).IsProtected() && Tools.IsCertificateValidForEmailSignature(thisCert))
 					{
 						cert = thisCert;
 						break;
@@ -1180,7 +1180,7 @@ namespace MailMill
 					{
 						certStatus = cert.IsValid();
 				
-						if(certStatus != null && certStatus.Result && cert.SubjectName.IndexOf(receiver) != -1) 
+						if(certStatus != null && certStatus.Result && Tools.IsSubjectOfEmail(cert.SubjectName, receiver)) 
 						{
 							bFound = true;
 							((IRecipients)envelop.Recipients).Add(ic);

@@ -361,6 +361,22 @@ namespace MailMill
 			return bValid;
 		}
 
+		//==========================================================
+		internal static bool IsSubjectOfEmail(string subjectName, string email)
+		{
+			// The address must be a whole value of the subject, such as E=ann@example.com, not a
+			// part of another address.
+			foreach (string sField in subjectName.Split(',', '+'))
+			{
+				int iEquals = sField.IndexOf('=');
+				if ((iEquals != -1) && (sField.Substring(iEquals + 1).Trim().Trim('"') == email))
+				{
+					return true;
+				}
+			}
+			return false;
+		}
+
 		//===========================================================================================
 		internal static string BuildStringFromAnsiData(byte[] data, int length)
 		{

@@ -211,6 +211,13 @@ public class JobTests
 		envelope.Decode(Convert.FromBase64String(text.Substring(text.IndexOf("\r\n\r\n"))));
 		envelope.Decrypt(new X509Certificate2Collection(bob));
 		Assert.Equal(signed.ToArray(), envelope.ContentInfo.Content);
+
+		// bob's address holds "ob@example.org", yet his certificate is not ob's.
+		Mail toOb = new Mail();
+		toOb.From = "cat@example.org";
+		toOb.Tos.Add("ob@example.org");
+		Assert.Equal("No valid certificate was found for the receiver ob@example.org.",
+			Assert.Throws<MailMillException>(() => Behind.Call(toOb, "WriteEncryptedPart", new MimeBuffer(), signed)).Message);
 	}
 
 	private static void Certmgr(string arguments)
