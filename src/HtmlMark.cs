@@ -15,7 +15,7 @@ namespace MailMill {
       }
 
       internal TextBlock(string text, int offset) {
-        SetBlock(text, offset, text == null ? 0 : text.Length);
+        SetBlock(text, offset, text == null ? 0 : text.Length - offset);
       }
 
       internal TextBlock(string text, int offset, int length) {

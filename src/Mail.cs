@@ -762,7 +762,7 @@ namespace MailMill
 									&& 
 									String.Compare(uri, 0, "mailto:", 0, 7, true) != 0 
 									&& 
-									!uri.EndsWith("#") 
+									!uri.StartsWith("#") 
 									&&
 									uri.IndexOf("javascript:") == -1
 									&&

@@ -27,10 +27,10 @@ public class MendedFaultTests
 		string dir = Behind.TempDir();
 		File.WriteAllBytes(Path.Combine(dir, "pic.gif"), new byte[] { 71, 73, 70, 0 });
 		Mail mail = Behind.NewMail();
-		mail.HtmlBody = "<!--c--><img src=\"pic.gif\">";
+		mail.HtmlBody = "<a href=\"#end\">end</a><!--c--><img src=\"pic.gif\">";
 		mail.HtmlBaseLocation = dir;
 		string message = Behind.BuildMessage(mail, false);
-		Assert.Contains("<!--c--><img src=\"cid:", message);
+		Assert.Contains("<a href=\"#end\">end</a><!--c--><img src=\"cid:", message);
 		Assert.Contains("Content-Type: multipart/related;", message);
 	}
 

@@ -181,6 +181,7 @@ public class RuleTests
 		Assert.Equal(new string[] { "<script>", "</script>", "<i>", "</i>" }, Marks("<script>var s = \"<b>\";</script><i>x</i>"));
 		Assert.Equal(new string[] { "<!--a<b>-->", "<i>" }, Marks("1 < 2 <!--a<b>--><i> <"));
 		Assert.Equal(new string[] { "<!-- open" }, Marks("<!-- open"));
+		Assert.Equal("<b>", (string)new HtmlMark("ab<b>", 2));
 
 		HtmlDocument page = new HtmlDocument("<head><meta name=x content=y><META HTTP-EQUIV='content-type' content=\"text/html; charset=koi8-r\"></head>");
 		Assert.Equal("text/html; charset=koi8-r", page.GetMetaContent("http-equiv", "Content-Type"));
