@@ -36,23 +36,24 @@ public sealed class EmailArray : ArrayList {
       // Splitting on plain commas does not honour quotes, so a comma inside a quoted name breaks
       // that entry.
       string[]      emails = value.Split(sep);
+      Clear();
       for (int i = 0; i < emails.Length; i++) {
         string szEmail, szName;
         szEmail = szName = String.Empty;
-        string szAddress = emails[i];
+        string szAddress = emails[i].Trim();
 
         // Empty pieces from doubled or trailing commas are skipped.
         if (szAddress.Length == 0)
           continue;
 
         if (!EmailAddressUtility.IsValidEmailAddress(szAddress, ref szEmail, ref szName)) {
-          // One bad entry clears the whole list, including entries added earlier.
+          // One bad entry clears the whole list, including entries of this value added before it.
           Clear();
           string szMessage = string.Format(Resource.GetString("IDS_ERROR_INVALID_EMAIL_ADDRESS_FMT"), emails[i]);
           throw new MailMillException(szMessage);
         }
 
-        base.Add(emails[i]);
+        base.Add(szAddress);
       } // for (int i = 0; i < emails.Length; i++)
     } // set
   } // string Value

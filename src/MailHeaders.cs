@@ -21,7 +21,7 @@ namespace MailMill{
 			if(value == null){
 				return;
 			}
-			// The X-Priority value must convert to an int; the header name is matched
+			// The X-Priority value must convert to an int; header names are matched
 			// case-insensitively.
 			if(string.Compare(header,"X-Priority", true)==0){
 				try{
@@ -31,7 +31,7 @@ namespace MailMill{
 					throw new ArgumentException(Resource.GetString("IDS_ERROR_INVALID_PRIORITY"),e);
 				}
 			}
-			else if(string.Compare(header,"Date")==0){
+			else if(string.Compare(header,"Date",true)==0){
 				try{
 					Convert.ToDateTime(value);
 				}
@@ -56,7 +56,7 @@ namespace MailMill{
 				// stored value keeps them.
 				ss = ss.Trim(trim);
 					
-				if(string.Compare(header,"From")==0 || string.Compare(header,"Sender")==0){
+				if(string.Compare(header,"From",true)==0 || string.Compare(header,"Sender",true)==0){
 					string sBase = string.Empty, sDecode = string.Empty;
 					if(!EmailAddressUtility.IsValidEmailAddress(ss,ref sBase,ref sDecode)){
 						throw new ArgumentException(string.Format(Resource.GetString("IDS_ERROR_INVALID_EMAIL_ADDRESS_FMT"),value));
@@ -140,7 +140,7 @@ namespace MailMill{
 			        else {
 						// An EmailArray stays in place and takes the new string as its Value, so
 						// only strings are accepted for it.
-						if(e.Value.GetType()==typeof(EmailArray)){
+						if(e.Value is EmailArray){
 							EmailArray ea = (EmailArray)e.Value;
 							if(value.GetType()!=typeof(string)){
 									throw new ArgumentException(Resource.GetString("IDS_ERROR_INVALID_HEADER_VALUE"),"value");

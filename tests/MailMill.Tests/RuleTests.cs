@@ -115,6 +115,10 @@ public class RuleTests
 		Assert.StartsWith("Invalid email address: nobody", Assert.Throws<ArgumentException>(() => headers.Add("From", "nobody")).Message);
 		Assert.StartsWith("A header must be a DictionaryEntry.", Assert.Throws<ArgumentException>(() => headers.Add((object)"From: ann@example.com")).Message);
 		Assert.Null(headers["From"]);
+
+		headers.Add("X-Note", null);
+		headers["X-Note"] = "set";
+		Assert.Equal("set", headers["x-note"]);
 	}
 
 	[Fact]
@@ -124,6 +128,8 @@ public class RuleTests
 		addresses.Add("ann@example.com");
 		addresses.Add("Bob <bob@example.com>");
 		Assert.Equal("ann@example.com, Bob <bob@example.com>", addresses.Value);
+		addresses.Value = "cy@example.com, Dee <dee@example.com>";
+		Assert.Equal("cy@example.com, Dee <dee@example.com>", addresses.Value);
 
 		Assert.Equal("Invalid email address: bad", Assert.Throws<MailMillException>(() => addresses.Value = "cy@example.com,,bad").Message);
 		Assert.Empty(addresses);
