@@ -244,6 +244,12 @@ namespace MailMill
 			{
 				Byte[] ab = new Byte[1024];
 				int iRead = oStream.Read(ab, 0, 1024);
+				// The server closed the connection before a final line: no reply.
+				if (iRead == 0)
+				{
+					m_aResponses.Clear();
+					break;
+				}
 
 				oStringBuilder.Append(Encoding.ASCII.GetString(ab, 0, iRead));
 				m_sResponse = oStringBuilder.ToString();
@@ -269,7 +275,7 @@ namespace MailMill
 					else
 					{
 						int iCode = int.Parse(m_sResponse.Substring(iBegin, iHyphen - iBegin));
-						string sText = m_sResponse.Substring(iHyphen + 1, iCrLf - iHyphen - 1);
+						string sText = (iHyphen < iCrLf) ? m_sResponse.Substring(iHyphen + 1, iCrLf - iHyphen - 1) : string.Empty;
 						m_aResponses.Add(new SmtpResponse(iCode, sText));
 						if (m_sResponse[iHyphen] != '-')
 						{

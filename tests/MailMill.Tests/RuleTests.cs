@@ -3,6 +3,7 @@ using System.Collections;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using MailMill;
 using MailMill.HtmlParsing;
 using Xunit;
@@ -258,6 +259,17 @@ public class RuleTests
 		using (ScriptedPeer peer = new ScriptedPeer("554 go away"))
 		{
 			Assert.Equal("The SMTP server refused the connection: 554 go away\r\n", Assert.Throws<MailMillException>(() => Connected(peer)).Message);
+		}
+		using (ScriptedPeer peer = new ScriptedPeer("220", "250", "221"))
+		{
+			Connected(peer).Close();
+		}
+		// The peer closes the connection in the middle of its greeting.
+		using (ScriptedPeer peer = new ScriptedPeer("220-peer"))
+		{
+			Task<Exception> connect = Task.Run(() => Record.Exception(() => Connected(peer)));
+			Assert.True(connect.Wait(10000));
+			Assert.Equal("The SMTP server refused the connection: 220-peer\r\n", connect.Result.Message);
 		}
 	}
 
