@@ -227,8 +227,8 @@ namespace MailMill {
 			int		iLeft = mrfc822address.IndexOf('<');
 			int		iRight;
 			if (iLeft != -1 && ((iRight = mrfc822address.IndexOf('>')) != -1)) {
-				// The '>' must be the next-to-last char, allowing exactly one char after it.
-				if (iRight != mrfc822address.Length - 2)
+				// The '>' must be the last char.
+				if (iRight != mrfc822address.Length - 1)
 					return false;
 
 				string		mRFC822Address = mrfc822address.Substring(iLeft + 1, iRight - iLeft - 1);

@@ -1438,11 +1438,11 @@ namespace MailMill
 			// Serialize the content of the mail into a memory buffer
 			MimeBuffer mb = new MimeBuffer();
 
-			// Save the file in the local storage
-			FileStream fs = new FileStream(path, FileMode.Create);
-
 			// Build the message in the MimeBuffer
 			this.BuildMessage(ref mb, true);
+
+			// Save the file in the local storage
+			FileStream fs = new FileStream(path, FileMode.Create);
 
 			// Write the content of the file in the local storage
 			fs.Write(mb.GetBuffer(), 0, (int)(mb.Length));

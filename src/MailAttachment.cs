@@ -50,9 +50,9 @@ namespace MailMill{
 
 			 int nStoreLength = abStore.Length;
 			 int nValueLength = value.Length;
-			 // pos is the offset of the last CRLF+TAB inside the value, or -1 when the value has
-			 // none.
-			 int pos = (int)ByteArrayUtility.ReverseFind(value,Tools.abCrLfTab);
+			 // pos is the offset of the last CRLF+TAB already written, or -1 when the header has
+			 // not folded yet.
+			 int pos = (int)ByteArrayUtility.ReverseFind(abStore,Tools.abCrLfTab);
              // A store ending in the colon of the field name gets a plain space, with no separator
              // and no fold.
              bool bEndSemicolon = abStore[nStoreLength-1]==(byte)':';
@@ -162,7 +162,7 @@ namespace MailMill{
 			 }
 			 //  name must come even rfc doesn't require to
 			 //  else outlook leave it out from attach list
-			 if(m_sName.Length > 0) {
+			 if(m_sName!=null && m_sName.Length > 0) {
 				 
 				 byte[] param = GetEncodedValue(m_sName,charset);
 				 byte[] pname = Encoding.ASCII.GetBytes("name=");
@@ -189,7 +189,7 @@ namespace MailMill{
 
 			mb.WriteText("Content-Disposition: attachment");
 			// Without a name the header is just "attachment" with no filename parameter.
-			if(m_sName.Length > 0){
+			if(m_sName!=null && m_sName.Length > 0){
 				
 				byte[] param = GetEncodedValue(m_sName,charset);
 				byte[] pname = Encoding.ASCII.GetBytes("filename=");

@@ -80,6 +80,7 @@ namespace MailMill
 					{
 						sType = (string)oTypeValue;
 					}
+					oRegistrySubKey.Close();
 				}
 			}
 
