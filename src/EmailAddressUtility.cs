@@ -174,14 +174,14 @@ namespace MailMill {
 			if (!IsValidEmailAddress(emailAddress, ref email, ref name))
 				return null;
 
-			bool			useBase64Encoding = false;
+			bool			nameEncoded = false;
 			// When the name needs encoding, the encoded form is written without quotes.
-			byte[]			bytesName	= Tools.EncodeHeaderField(name, charset, ref useBase64Encoding);
+			byte[]			bytesName	= Tools.EncodeHeaderField(name, charset, ref nameEncoded);
 			byte[]			bytesEmail	= Encoding.ASCII.GetBytes(email);
 			byte[]			result		= null;
 
 			MemoryStream    ms			= new MemoryStream();
-			if (useBase64Encoding) {
+			if (nameEncoded) {
 				ms.Write(bytesName, 0, bytesName.Length);
 				ms.WriteByte((byte)' ');						
 				ms.WriteByte((byte)'<');
@@ -213,39 +213,39 @@ namespace MailMill {
 		private bool CleanupEmailAddress(ref string emailAddress) {
 			if (emailAddress == null) 
 				throw new ArgumentNullException("emailAddress");
-			string			mempty		    = null;
-			string			mrfc822address = emailAddress;
+			string			none		    = null;
+			string			address = emailAddress;
 			
-			mrfc822address = mrfc822address.Trim();
+			address = address.Trim();
 			// EmailAddress 		    = RFC822Address
-			if (IsValidEmailAddress(mrfc822address, ref mempty, ref mempty)) { 
-				emailAddress = mrfc822address;
+			if (IsValidEmailAddress(address, ref none, ref none)) { 
+				emailAddress = address;
 				return true;
-			} // if (IsValidEmailAddress(mrfc822address, ref mempty, ref mempty))
+			} // if (IsValidEmailAddress(address, ref none, ref none))
 
 			// EmailAddress			= name <RFC822Address>
-			int		iLeft = mrfc822address.IndexOf('<');
+			int		iLeft = address.IndexOf('<');
 			int		iRight;
-			if (iLeft != -1 && ((iRight = mrfc822address.IndexOf('>')) != -1)) {
+			if (iLeft != -1 && ((iRight = address.IndexOf('>')) != -1)) {
 				// The '>' must be the last char.
-				if (iRight != mrfc822address.Length - 1)
+				if (iRight != address.Length - 1)
 					return false;
 
-				string		mRFC822Address = mrfc822address.Substring(iLeft + 1, iRight - iLeft - 1);
-				mRFC822Address = mRFC822Address.Trim();
+				string		mailbox = address.Substring(iLeft + 1, iRight - iLeft - 1);
+				mailbox = mailbox.Trim();
 
-				string		mname = mrfc822address.Substring(0, iLeft);
-				mname = mname.Trim();
+				string		name = address.Substring(0, iLeft);
+				name = name.Trim();
 				// Quotes are removed so that BuildEmailAddress can quote the name again.
-				mname = StringUtility.Unquote(mname, "\"");
+				name = StringUtility.Unquote(name, "\"");
 
-				if (!BuildEmailAddress(ref mrfc822address, mname, mRFC822Address))
+				if (!BuildEmailAddress(ref address, name, mailbox))
 					return false;
 
-				emailAddress = mrfc822address;
+				emailAddress = address;
 				
 				return true;
-			} // if (iLeft != -1 && ((iRight = mrfc822address.IndexOf('>')) != -1))
+			} // if (iLeft != -1 && ((iRight = address.IndexOf('>')) != -1))
 
 			return false;
 		} // bool CleanupEmailAddress(ref string emailAddress)

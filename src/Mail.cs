@@ -588,8 +588,8 @@ namespace MailMill
 									}
 									else
 									{
-										bool bLineFoldable = true;
-										abOut = Tools.EncodeHeaderField(sValue, this.m_sCharset, ref bLineFoldable);
+										bool bEncoded = true;
+										abOut = Tools.EncodeHeaderField(sValue, this.m_sCharset, ref bEncoded);
 									}
 
 									// Write data
@@ -1287,12 +1287,12 @@ namespace MailMill
 		/// <returns>A well formatted e-mail using the specified email and display name.</returns>
 		public static string CreateEmailAddress(string name, string email)
 		{
-			string sCook = String.Empty;
-			if(!EmailAddressUtility.BuildEmailAddress(ref sCook, name, email))
+			string sAddress = String.Empty;
+			if(!EmailAddressUtility.BuildEmailAddress(ref sAddress, name, email))
 			{
 				throw(new MailMillException(String.Format(Resource.GetString("IDS_ERROR_INVALID_EMAIL_ADDRESS_FMT"), email)));
 			}
-			return sCook;
+			return sAddress;
 		}
 		
         /// <summary>

@@ -55,7 +55,7 @@ namespace MailMill{
 			 int pos = (int)ByteArrayUtility.ReverseFind(abStore,Tools.abCrLfTab);
              // A store ending in the colon of the field name gets a plain space, with no separator
              // and no fold.
-             bool bEndSemicolon = abStore[nStoreLength-1]==(byte)':';
+             bool bEndColon = abStore[nStoreLength-1]==(byte)':';
 			 
 			 // As we allready wrote crlf, tab (folding) we have to ignore that length..
 
@@ -66,7 +66,7 @@ namespace MailMill{
 			 }
 			 // no separator and no folding if the last char is the colon of the field name
 
-			 if(bEndSemicolon){		
+			 if(bEndColon){		
                 mb.WriteByte((byte)(' '));
 			 }
 			 else if(nStoreLength + 2 + nValueLength < 72) {
@@ -85,10 +85,10 @@ namespace MailMill{
 			 // Full encoded (RFC2047) name param. Now we must check if we must add quotes to
 			 // this param-value if 7.bit writing will be used
 
-			 bool fModified = false;
-			 // fModified is not read after this call; quoting is decided only by the bytes
+			 bool fEncoded = false;
+			 // fEncoded is not read after this call; quoting is decided only by the bytes
 			 // returned.
-			 byte[] ar = Tools.EncodeHeaderField(value,charset,ref fModified);
+			 byte[] ar = Tools.EncodeHeaderField(value,charset,ref fEncoded);
 			 int length = ar.Length;
 			 int i;
 			 for(i=0;i<length;i++) {

@@ -238,9 +238,9 @@ namespace MailMill
 			NetworkStream oStream = m_tcpClient.GetStream();
 			StringBuilder oStringBuilder = new StringBuilder();
 			int iBegin = 0;
-			bool bLoop = false;
+			bool bDone = false;
 
-			while (!bLoop)
+			while (!bDone)
 			{
 				Byte[] ab = new Byte[1024];
 				int iRead = oStream.Read(ab, 0, 1024);
@@ -269,7 +269,7 @@ namespace MailMill
 					if (iHyphen - iBegin > 9)
 					{
 						m_aResponses.Add(new SmtpResponse(0, m_sResponse.Substring(iBegin)));
-						bLoop = true;
+						bDone = true;
 						break;
 					}
 					else
@@ -279,7 +279,7 @@ namespace MailMill
 						m_aResponses.Add(new SmtpResponse(iCode, sText));
 						if (m_sResponse[iHyphen] != '-')
 						{
-							bLoop = true;
+							bDone = true;
 							break;
 						}
 						else

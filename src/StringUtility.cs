@@ -73,9 +73,9 @@ namespace MailMill
 
 			int index = 0;
 			string[] asStrings = new string[oArrayList.Count];
-			foreach (string text2 in oArrayList)
+			foreach (string sPiece in oArrayList)
 			{
-				asStrings[index++] = text2;
+				asStrings[index++] = sPiece;
 			}
 			return asStrings;
 		}
@@ -119,9 +119,9 @@ namespace MailMill
 		//===========================================================================================
 		private static bool IsByteToEscape(byte b, byte[] escape)
 		{
-			foreach (byte byte2 in escape)
+			foreach (byte bEscape in escape)
 			{
-				if (byte2 == b)
+				if (bEscape == b)
 				{
 					return true;
 				}

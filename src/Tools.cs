@@ -111,7 +111,7 @@ namespace MailMill
 		{
 			if (bytes == null)
 			{
-				throw new ArgumentNullException("abMbSz");
+				throw new ArgumentNullException("bytes");
 			}
 			int iByte = 0;
 			uint uiSize = 0;
@@ -289,8 +289,8 @@ namespace MailMill
 			try
 			{
 				CertificateClass oCertificate = new CertificateClass();
-				ICertificate2 icertificate2 = (ICertificate2)oCertificate;
-				if (icertificate2 == null)
+				ICertificate2 oCertificate2 = (ICertificate2)oCertificate;
+				if (oCertificate2 == null)
 				{
 					return false;
 				}
@@ -310,9 +310,9 @@ namespace MailMill
 				throw new ArgumentNullException("certificate");
 			}
 
-			foreach (EKU eku2 in (IEKUs)(((IExtendedKeyUsage)certificate.ExtendedKeyUsage()).EKUs))
+			foreach (EKU oEku in (IEKUs)(((IExtendedKeyUsage)certificate.ExtendedKeyUsage()).EKUs))
 			{
-				if (eku2.Name == eku)
+				if (oEku.Name == eku)
 				{
 					return true;
 				}
