@@ -1015,12 +1015,9 @@ namespace MailMill
 		/// to be used with the CAPICOM components.</param>
 		private void WriteBody(ref MimeBuffer mb, bool capicomCompatible)
 		{
-			bool bHtml = false;
-			bool bText = false;
+			bool bHtml = this.HtmlBody != null && this.HtmlBody.Length > 0;
 
-			bHtml = this.HtmlBody != null && this.HtmlBody.Length > 0;
-
-			bText = this.TextBody != null && this.TextBody.Length > 0;
+			bool bText = this.TextBody != null && this.TextBody.Length > 0;
 
 			if(bText && bHtml)
 			{
@@ -1084,7 +1081,7 @@ namespace MailMill
 			// Open personal certificate store
 			StoreClass store = new StoreClass();
 			ICertificate2 cert = null;
-			store.Open((CAPICOM_STORE_LOCATION)((int)this.m_eSenderCertificateLocation), "My", CAPICOM_STORE_OPEN_MODE.CAPICOM_STORE_OPEN_READ_ONLY);
+			store.Open((CAPICOM_STORE_LOCATION)this.m_eSenderCertificateLocation, "My", CAPICOM_STORE_OPEN_MODE.CAPICOM_STORE_OPEN_READ_ONLY);
 			ICertificates col = store.Certificates;
 			foreach(ICertificate ic in col)
 			{
@@ -1110,10 +1107,10 @@ namespace MailMill
 			{
                 SignerClass signer = new SignerClass();
                 SignedDataClass dataToSign = new SignedDataClass();
-                signer.Certificate = (ICertificate)cert;
+                signer.Certificate = cert;
                 dataToSign.Content = Tools.BuildStringFromAnsiData(mbRoot.GetBuffer(), (int)(mbRoot.Length));
 
-                string sSignatureSegment = dataToSign.Sign((ISigner)signer, (this.m_eSignMode == MM_SIGN_MODE.mmSignClear), CAPICOM_ENCODING_TYPE.CAPICOM_ENCODE_BASE64);
+                string sSignatureSegment = dataToSign.Sign(signer, (this.m_eSignMode == MM_SIGN_MODE.mmSignClear), CAPICOM_ENCODING_TYPE.CAPICOM_ENCODE_BASE64);
 
 				if(this.m_eSignMode == MM_SIGN_MODE.mmSignClear)
 				{
@@ -1165,7 +1162,7 @@ namespace MailMill
 			EnvelopedDataClass envelop = new EnvelopedDataClass();
 			ICertificateStatus certStatus = null;
 
-			store.Open((CAPICOM_STORE_LOCATION)((int)this.m_eReceiversCertificateLocation), "AddressBook", CAPICOM_STORE_OPEN_MODE.CAPICOM_STORE_OPEN_READ_ONLY);
+			store.Open((CAPICOM_STORE_LOCATION)this.m_eReceiversCertificateLocation, "AddressBook", CAPICOM_STORE_OPEN_MODE.CAPICOM_STORE_OPEN_READ_ONLY);
 			ICertificates iCertificates = store.Certificates;
 
 			for(int i=0;i<nReceivers;i++)
@@ -1534,10 +1531,7 @@ namespace MailMill
 		{
 			get
 			{
-				object o = this.m_lstHeaders["X-Priority"];
-				int iValue = 0;
-				iValue = Convert.ToInt32(o);
-				return iValue;
+				return Convert.ToInt32(this.m_lstHeaders["X-Priority"]);
 			}
 			set { this.m_lstHeaders["X-Priority"] = value; }
 		}

@@ -80,7 +80,7 @@ namespace MailMill {
 		internal static bool IsQcontent(string text, int begin, int end, out int next) {
 			next = begin;
 			if(next!=end) {
-				var c = text[next];
+				char c = text[next];
 				if(c == '\\') {
 					if(next+1!=end && IsPCHAR(text[next+1]))
 						next = next+2;

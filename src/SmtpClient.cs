@@ -83,7 +83,7 @@ namespace MailMill
 			}
 
 			String sDomain = Tools.GetComputerDnsDomain();
-			SendCommand("EHLO {0}", new object[] { sDomain });
+			SendCommand("EHLO {0}", sDomain);
 			if (GetLastResponseCode() == 250)
 			{
 				// ESMTP
@@ -128,7 +128,7 @@ namespace MailMill
 			else
 			{
 				// RFC 821 only
-				SendCommand("HELO {0}", new object[]{sDomain});
+				SendCommand("HELO {0}", sDomain);
 				if (GetLastResponseCode() != 250) 
 				{
 					ThrowSmtpResponse("IDS_ERROR_SMTP_HELO");
@@ -177,7 +177,7 @@ namespace MailMill
 		internal void MailFrom(string sender)
         {
             // CR and LF are stripped so an address cannot inject extra SMTP commands.
-            SendCommand("MAIL FROM: <{0}>", new object[] { RemoveCrLf(sender) });
+            SendCommand("MAIL FROM: <{0}>", RemoveCrLf(sender));
 			if (GetLastResponseCode() != 250) 
 			{
 				ThrowSmtpResponse("IDS_ERROR_SMTP_MAIL_FROM");
@@ -187,7 +187,7 @@ namespace MailMill
 		//==========================================================
 		internal void RcptTo(string receiver)
 		{
-			SendCommand("RCPT TO: <{0}>", new object[] { RemoveCrLf(receiver) });
+			SendCommand("RCPT TO: <{0}>", RemoveCrLf(receiver));
 			if (GetLastResponseCode() != 250) 
 			{
 				ThrowSmtpResponse("IDS_ERROR_SMTP_RCPT_TO");

@@ -339,7 +339,7 @@ namespace MailMill
 			else
 			{
 				Chain ch = new Chain();
-				if (!ch.Build((ICertificate)certificate))
+				if (!ch.Build(certificate))
 				{
 					return false;
 				}
