@@ -551,8 +551,8 @@ namespace MailMill
 										"{0} {1}{2}{3}",
 										sDate,
 										(lTimeZone <0 ? "" : "+"),
-										(lTimeZone/36000000000).ToString("D2"),
-										(Math.Abs(lTimeZone%36000000000)/600000000).ToString("D2"));
+										(lTimeZone/TimeSpan.TicksPerHour).ToString("D2"),
+										(Math.Abs(lTimeZone%TimeSpan.TicksPerHour)/TimeSpan.TicksPerMinute).ToString("D2"));
 									sValue = sbDate.ToString();
 								}
 								else
@@ -1618,7 +1618,7 @@ namespace MailMill
 			get { return this.m_eSignMode; }
 			set
 			{
-				if((int)value < 0 || (int)value > 2)
+				if(value < MM_SIGN_MODE.mmSignNo || value > MM_SIGN_MODE.mmSignOpaque)
 				{
 					throw(new ArgumentException(Resource.GetString("IDS_ERROR_INVALID_SIGN_MODE_VALUE")));
 				}
@@ -1658,7 +1658,7 @@ namespace MailMill
 			get { return this.m_eSenderCertificateLocation; }
 			set
 			{
-				if((int)value < 0 || (int)value > 4)
+				if(value < MM_STORE_LOCATION.mmStoreMemory || value > MM_STORE_LOCATION.mmStoreSmartCardUser)
 				{
 					throw(new ArgumentException(Resource.GetString("IDS_ERROR_INVALID_CERTIFICATE_LOCATION")));
 				}
@@ -1676,7 +1676,7 @@ namespace MailMill
 			get { return this.m_eReceiversCertificateLocation; }
 			set
 			{
-				if((int)value < 0 || (int)value > 4)
+				if(value < MM_STORE_LOCATION.mmStoreMemory || value > MM_STORE_LOCATION.mmStoreSmartCardUser)
 				{
 					throw(new ArgumentException(Resource.GetString("IDS_ERROR_INVALID_CERTIFICATE_LOCATION")));
 				}
@@ -1694,7 +1694,7 @@ namespace MailMill
 			get { return this.m_eEncryption; }
 			set
 			{
-				if((int)value < 0 || (int)value > 3)
+				if(value < MM_ENCRYPTION_ALGORITHM.mmEncryptionAlgorithmRC2 || value > MM_ENCRYPTION_ALGORITHM.mmEncryptionAlgorithm3DES)
 				{
 					throw(new ArgumentException(Resource.GetString("IDS_ERROR_INVALID_ENCRYPTION_ALGO")));
 				}
@@ -1712,7 +1712,7 @@ namespace MailMill
 			get { return this.m_eAuthType; }
 			set
 			{
-				if((int)value < 0 || (int)value > 1)
+				if(value < MM_AUTH_TYPE.mmAuthNone || value > MM_AUTH_TYPE.mmAuthBasic)
 				{
 					throw(new ArgumentException(Resource.GetString("IDS_ERROR_INVALID_AUTH_TYPE")));
 				}

@@ -72,10 +72,10 @@ namespace MailMill
 			// ending in CRLF.
 			for(pos=0;(pos+72)<length64;pos+=72) {
 				Write(data64,pos,72);	// Write 72 chars fix line
-				Write(Tools.abCrLf,0,2);	// Write CrLf
+				Write(Tools.abCrLf,0,Tools.abCrLf.Length);	// Write CrLf
 			}
 			Write(data64,pos,length64-pos);// Write remainding
-			Write(Tools.abCrLf,0,2);		// Write CrLf
+			Write(Tools.abCrLf,0,Tools.abCrLf.Length);		// Write CrLf
 		}
 
 		protected void EncodeQuotedPrintable(byte[] data, int length) {
