@@ -191,7 +191,7 @@ namespace MailMill
 		/// The list of the mail header fields containing the receivers
 		/// address lists.
 		/// </summary>
-		private static string[] s_aReceiverFields = { "To", "Cc", "Bcc" };
+		private static string[] s_aReceiverFields = { Constants.STR_TO, Constants.STR_CC, Constants.STR_BCC };
 
 		/// <summary>
 		/// Default constructor. Initializes a new instance of the Mail class.
@@ -214,18 +214,18 @@ namespace MailMill
 			this.m_aLicenses = new ArrayList();
 		
 			this.m_lstHeaders.Add(
-				"Message-ID", 
+				Constants.STR_MESSAGE_ID, 
 				"<"+ this.GetUniqueId() +"@"+ Tools.GetComputerDnsDomain() +">");
-			this.m_lstHeaders.Add("Date", DateTime.Now);
-			this.m_lstHeaders.Add("MIME-Version", "1.0");
+			this.m_lstHeaders.Add(Constants.STR_DATE, DateTime.Now);
+			this.m_lstHeaders.Add(Constants.STR_MIME_VERSION, "1.0");
 			this.m_lstHeaders.Add(
-				"User-Agent", 
+				Constants.STR_USER_AGENT, 
 				this.GetUserAgent(this.IsOptionEnabled(MM_OPTION.mmOptionRegistered)));
 			
-			this.m_lstHeaders.Add("To", this.m_aTos);
-			this.m_lstHeaders.Add("Cc", this.m_aCcs);
-			this.m_lstHeaders.Add("Bcc", this.m_aBccs);
-			this.m_lstHeaders.Add("Reply-To", this.m_aReplyTos);
+			this.m_lstHeaders.Add(Constants.STR_TO, this.m_aTos);
+			this.m_lstHeaders.Add(Constants.STR_CC, this.m_aCcs);
+			this.m_lstHeaders.Add(Constants.STR_BCC, this.m_aBccs);
+			this.m_lstHeaders.Add(Constants.STR_REPLYTO, this.m_aReplyTos);
 
 			this.m_bEncrypt = false;
 			this.m_eEncryption = MM_ENCRYPTION_ALGORITHM.mmEncryptionAlgorithm3DES;
@@ -393,7 +393,7 @@ namespace MailMill
 				string attribute = strAttribute.Trim(" \t\r\n".ToCharArray());
 				HtmlAttribute attr = new HtmlAttribute();
 				attr.SetBlock(attribute, 0, attribute.Length);
-				if(String.Compare((string)attr.Name, "charset", true) == 0)
+				if(String.Compare((string)attr.Name, Constants.STR_CHARSET, true) == 0)
 				{
 					return (string)attr.UnquotedValue;
 				}
@@ -407,13 +407,13 @@ namespace MailMill
 		/// <returns>Clean email address or an empty string.</returns>
 		private string GetSender()
 		{
-			string header = (string)this.m_lstHeaders["From"];
+			string header = (string)this.m_lstHeaders[Constants.STR_FROM];
 			string senderAddress = String.Empty;
 			string senderName = String.Empty;
 
 			if(header == null || header.Length == 0)
 			{
-				header = (string)this.m_lstHeaders["Sender"];
+				header = (string)this.m_lstHeaders[Constants.STR_SENDER];
 			}
 
 			if(header != null && header.Length > 0)
@@ -479,7 +479,7 @@ namespace MailMill
 			if(!this.IsOptionEnabled(MM_OPTION.mmOptionRegistered))
 			{
 				// FORCE THE UNREGISTERED USER AGENT VALUE!
-				this.m_lstHeaders["User-Agent"] = GetUserAgent(false);
+				this.m_lstHeaders[Constants.STR_USER_AGENT] = GetUserAgent(false);
 			}
 
 			foreach(object obj in m_lstHeaders)
@@ -490,7 +490,7 @@ namespace MailMill
 					if(de.Key.GetType() == typeof(string))
 					{
 						string key = (string)de.Key;
-						if(key.Length > 0 && (saveAll || String.Compare(key, "Bcc", true) != 0))
+						if(key.Length > 0 && (saveAll || String.Compare(key, Constants.STR_BCC, true) != 0))
 						{
 							object oValue = de.Value;
 							byte[] abTitle = System.Text.Encoding.ASCII.GetBytes(String.Format("{0}: ", key));
@@ -560,7 +560,7 @@ namespace MailMill
 									sValue = oValue.ToString();
 								}
 
-								if(String.Compare(key, "X-Priority", true) == 0)
+								if(String.Compare(key, Constants.STR_PRIORITY, true) == 0)
 								{
 									try
 									{
@@ -581,8 +581,8 @@ namespace MailMill
 								{
 									// Encode data
 									if(
-										String.Compare(key, "From", true) == 0 || 
-										String.Compare(key, "Sender", true) == 0)
+										String.Compare(key, Constants.STR_FROM, true) == 0 || 
+										String.Compare(key, Constants.STR_SENDER, true) == 0)
 									{
 										abOut = EmailAddressUtility.EncodeEmailAddress(sValue, this.m_sCharset);
 									}
@@ -933,7 +933,7 @@ namespace MailMill
 				string sNodeBodyId = GetUniqueId();
 
 				// Write 'multipart/mixed' body
-				mb.BeginMultiPart("multipart/mixed", sNodeBodyId);
+				mb.BeginMultiPart(Constants.STR_MULTIPART_MIXED, sNodeBodyId);
 
 				// Write message
 				mb.BeginSubPart(sNodeBodyId);
@@ -1024,7 +1024,7 @@ namespace MailMill
 				// Write body with text and HTML alternates
 				string sNodeBodyId = GetUniqueId();
 
-				mb.BeginMultiPart("multipart/alternative", sNodeBodyId, true);
+				mb.BeginMultiPart(Constants.STR_MULTIPART_ALTERNATIVE, sNodeBodyId, true);
 
 				// Text body part
 				mb.BeginSubPart(sNodeBodyId);
@@ -1081,7 +1081,7 @@ namespace MailMill
 			// Open personal certificate store
 			StoreClass store = new StoreClass();
 			ICertificate2 cert = null;
-			store.Open((CAPICOM_STORE_LOCATION)this.m_eSenderCertificateLocation, "My", CAPICOM_STORE_OPEN_MODE.CAPICOM_STORE_OPEN_READ_ONLY);
+			store.Open((CAPICOM_STORE_LOCATION)this.m_eSenderCertificateLocation, Constants.STR_MY, CAPICOM_STORE_OPEN_MODE.CAPICOM_STORE_OPEN_READ_ONLY);
 			ICertificates col = store.Certificates;
 			foreach(ICertificate ic in col)
 			{
@@ -1117,7 +1117,7 @@ namespace MailMill
 					// RFC 1847, where the message and the signature are two distinct segments.
 					string sNodeBodyId = GetUniqueId();
 
-					mb.BeginMultiPart("multipart/signed", sNodeBodyId, false);
+					mb.BeginMultiPart(Constants.STR_MULTIPART_SIGNED, sNodeBodyId, false);
 					mb.WriteText(";\r\n\tprotocol=application/pkcs7-signature; micalg=SHA1\r\n");
 
 					mb.BeginSubPart(sNodeBodyId);
@@ -1162,7 +1162,7 @@ namespace MailMill
 			EnvelopedDataClass envelop = new EnvelopedDataClass();
 			ICertificateStatus certStatus = null;
 
-			store.Open((CAPICOM_STORE_LOCATION)this.m_eReceiversCertificateLocation, "AddressBook", CAPICOM_STORE_OPEN_MODE.CAPICOM_STORE_OPEN_READ_ONLY);
+			store.Open((CAPICOM_STORE_LOCATION)this.m_eReceiversCertificateLocation, Constants.STR_ADDRESS_BOOK, CAPICOM_STORE_OPEN_MODE.CAPICOM_STORE_OPEN_READ_ONLY);
 			ICertificates iCertificates = store.Certificates;
 
 			for(int i=0;i<nReceivers;i++)
@@ -1352,7 +1352,7 @@ namespace MailMill
 			string s = et.GetString(abBuf, 0, (int)lFileSize);
 			HtmlDocument doc = new HtmlDocument(s);
 
-			string sContentType = doc.GetMetaContent("http-equiv", "Content-Type");
+			string sContentType = doc.GetMetaContent(Constants.STR_HTTP_EQUIV, Constants.STR_CONTENT_TYPE);
 			string sCharset = this.ExtractCharsetFromContentType(sContentType);
 			if(sCharset != null && sCharset.Length > 0)
 			{
@@ -1531,9 +1531,9 @@ namespace MailMill
 		{
 			get
 			{
-				return Convert.ToInt32(this.m_lstHeaders["X-Priority"]);
+				return Convert.ToInt32(this.m_lstHeaders[Constants.STR_PRIORITY]);
 			}
-			set { this.m_lstHeaders["X-Priority"] = value; }
+			set { this.m_lstHeaders[Constants.STR_PRIORITY] = value; }
 		}
 
 		/// <summary>
@@ -1593,8 +1593,8 @@ namespace MailMill
 		/// </summary>
 		public string Subject
 		{
-			get { return this.GetStringHeader("Subject"); }
-			set { this.m_lstHeaders["Subject"] = value; }
+			get { return this.GetStringHeader(Constants.STR_SUBJECT); }
+			set { this.m_lstHeaders[Constants.STR_SUBJECT] = value; }
 		}
 
 		/// <summary>
@@ -1602,10 +1602,10 @@ namespace MailMill
 		/// </summary>
 		public string From
 		{
-			get { return this.GetStringHeader("From"); }
+			get { return this.GetStringHeader(Constants.STR_FROM); }
 			set
 			{
-				this.m_lstHeaders["From"] = value;
+				this.m_lstHeaders[Constants.STR_FROM] = value;
 			}
 		}
 	

@@ -142,7 +142,7 @@ namespace MailMill{
 			 MimeBuffer mb = new MimeBuffer();
 			 string sMediaType = string.Empty;
 
-			 mb.Format("{0}:","Content-Type");
+			 mb.Format("{0}:",Constants.STR_CONTENT_TYPE);
 
 			 // An explicit Type wins; otherwise the type is guessed from the name's extension.
 			 if(m_sType!=null && m_sType.Length > 0) {

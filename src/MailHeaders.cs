@@ -23,7 +23,7 @@ namespace MailMill{
 			}
 			// The X-Priority value must convert to an int; header names are matched
 			// case-insensitively.
-			if(string.Compare(header,"X-Priority", true)==0){
+			if(string.Compare(header,Constants.STR_PRIORITY, true)==0){
 				try{
 					Convert.ToInt32(value);
 				}
@@ -31,7 +31,7 @@ namespace MailMill{
 					throw new ArgumentException(Resource.GetString("IDS_ERROR_INVALID_PRIORITY"),e);
 				}
 			}
-			else if(string.Compare(header,"Date",true)==0){
+			else if(string.Compare(header,Constants.STR_DATE,true)==0){
 				try{
 					Convert.ToDateTime(value);
 				}
@@ -56,7 +56,7 @@ namespace MailMill{
 				// stored value keeps them.
 				ss = ss.Trim(trim);
 					
-				if(string.Compare(header,"From",true)==0 || string.Compare(header,"Sender",true)==0){
+				if(string.Compare(header,Constants.STR_FROM,true)==0 || string.Compare(header,Constants.STR_SENDER,true)==0){
 					string sBase = string.Empty, sDecode = string.Empty;
 					if(!EmailAddressUtility.IsValidEmailAddress(ss,ref sBase,ref sDecode)){
 						throw new ArgumentException(string.Format(Resource.GetString("IDS_ERROR_INVALID_EMAIL_ADDRESS_FMT"),value));

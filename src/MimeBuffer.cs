@@ -49,10 +49,10 @@ namespace MailMill
 			
 			// Select encoder acording to string
 		
-			if(String.Compare(encoding,"base64")==0) {
+			if(String.Compare(encoding,Constants.STR_BASE64)==0) {
 				EncodeBase64(data,length);
 			}
-			else if(String.Compare(encoding,"quoted-printable")==0) {
+			else if(String.Compare(encoding,Constants.STR_QUOTED_PRINTABLE)==0) {
 				EncodeQuotedPrintable(data,length);
 			}
 			else {

@@ -86,7 +86,7 @@ namespace MailMill
 
 			if (sType.Length == 0)
 			{
-				sType = "application/octet-stream";
+				sType = Constants.STR_APPLICATION_OCTET_STREAM;
 			}
 
 			return sType;
@@ -249,7 +249,7 @@ namespace MailMill
 						}
 						else
 						{
-							return "base64"; // Too many non-visible chars; do not try anything else
+							return Constants.STR_BASE64; // Too many non-visible chars; do not try anything else
 						}
 					}
 					else if (b > 126)
@@ -269,16 +269,16 @@ namespace MailMill
 
 			if (((uiExtended == 0) && (uiLongLines == 0)) && bOk7bit)
 			{
-				return "7bit";
+				return Constants.STR_7BIT;
 			}
 
 			// base64 length = 4 * (file length + 2) / 3
 			if ((4 * ((length + 2) / 3)) < (length + uiLongLines + uiEscapes + (uiExtended * 2)))
 			{
-				return "base64";
+				return Constants.STR_BASE64;
 			}
 
-			return "quoted-printable";
+			return Constants.STR_QUOTED_PRINTABLE;
 		}
 
 		//==========================================================

@@ -131,13 +131,13 @@ namespace MailMill.HtmlParsing
 				bool found = false;
 				// This stops while eight characters still remain, so the Substring below stays in
 				// range.
-				while (ub < cCh - "</script".Length)
+				while (ub < cCh - Constants.TAG_SCRIPT.Length)
 				{
 					// Check next tag string
-					string tag = Text.Substring(ub, "</script".Length);
+					string tag = Text.Substring(ub, Constants.TAG_SCRIPT.Length);
 
 					// do not count opening/closing script tags inside script-- it is a string
-					if (string.Compare(tag, "</script", true) == 0)
+					if (string.Compare(tag, Constants.TAG_SCRIPT, true) == 0)
 					{
 						// Look for tag end
 						int te = Text.IndexOf('>', ub);
@@ -221,14 +221,14 @@ namespace MailMill.HtmlParsing
 			HtmlMark hm = new HtmlMark();
 
 			// Find all meta tags.
-			while (GetNextTag(ref hm, "META"))
+			while (GetNextTag(ref hm, Constants.META))
 			{
 				// Filter them for name= or http-equiv= attribute.
 				if (string.Compare((string)hm.GetAttribute(type).UnquotedValue, name,
 					true) == 0)
 				{
 					// Give up the content.
-					return (string)hm.GetAttribute("content").UnquotedValue;
+					return (string)hm.GetAttribute(Constants.CONTENT).UnquotedValue;
 				}
 			}
 
