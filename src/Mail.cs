@@ -845,7 +845,7 @@ namespace MailMill
 				mb.Format("Content-Transfer-Encoding: {0}\r\n\r\n", sOptEncode);
                 mb.EncodeData(mbText.GetBuffer(), (int)(mbText.Length), sOptEncode);
 
-				// Write m_related parts
+				// Write related parts
 				foreach(DictionaryEntry de in aRelatives)
 				{
 					string sPath = (string)de.Key;
@@ -1477,7 +1477,7 @@ namespace MailMill
 		}
 
 		/// <summary>
-		/// Gets a list of the m_attachments for this message.
+		/// Gets a list of the attachments for this message.
 		/// </summary>
 		public MailAttachments Attachments
 		{
